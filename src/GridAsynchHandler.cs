@@ -194,7 +194,7 @@ namespace PRIROLOR.Util
             string sessionId = Context.ApplicationInstance.Request.QueryString[0];
             string clientId  = Context.ApplicationInstance.Request.QueryString[1];
             ResponseDetails respDetails = clientDetails.GetFirstItem(sessionId);
-            GridAsynchResult asynchResult = new GridAsynchResult (clientId, respDetails, Context, Callback, ClientStatus.Updated);
+            GridAsynchResult asynchResult = new GridAsynchResult (clientId, respDetails, Context, Callback, ClientStatus.Updated, ExtraData);
             respDetails.AddClient (asynchResult);
             string tmpval;
             lock (lockObj)

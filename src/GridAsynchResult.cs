@@ -10,12 +10,12 @@ namespace PRIROLOR.Util
     internal class GridAsynchResult : IAsyncResult
     {
         public GridAsynchResult(string SessionId, ResponseDetails RespDetails,
-                                        HttpContext Clientcontext, AsyncCallback Callback, ClientStatus Status)
+                                        HttpContext Clientcontext, AsyncCallback Callback, ClientStatus Status, object ExtraData)
         {
             respDetails = RespDetails;
             clientContext = Clientcontext;
             callback = Callback;
-            asyncState = null;
+            asyncState = ExtraData;
             clientStatus = Status;
             sessionId = SessionId;
         }

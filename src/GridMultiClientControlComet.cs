@@ -215,10 +215,6 @@ namespace PRIROLOR.Util
             return returnVal;
         }
 
-        /// <summary>
-        /// SendUpdateNow is ignored here, so the fore colour change reaches the browser only after
-        /// a later DynUpdateClient.
-        /// </summary>
         public bool DynModifyTableFColor(string SessionId, int Row, int Column, Color ColorToModify, bool SendUpdateNow)
         {
             bool returnVal = false;
@@ -227,6 +223,10 @@ namespace PRIROLOR.Util
             if (null != dynTable)
             {
                 returnVal = dynTable.ModifyForeColor(Row, Column, ColorToModify);
+                if (true == SendUpdateNow && true == returnVal)
+                {
+                    DynUpdateClient(SessionId);
+                }
             }                        
             return returnVal;
         }
