@@ -30,16 +30,18 @@ namespace PRIROLOR.Util.Tests
             site = Process.Start(new ProcessStartInfo("bash", Path.Combine(dir, "example", "run")) { UseShellExecute = false });
             using (HttpClient client = new HttpClient())
             {
-                for (DateTime end = DateTime.Now.AddSeconds(120); ; Task.Delay(500).Wait())
+                for (DateTime end = DateTime.Now.AddSeconds(120); DateTime.Now < end && !site.HasExited; Task.Delay(500).Wait())
                 {
                     try
                     {
                         if (client.GetAsync(BaseUrl + "Default.aspx").Result.IsSuccessStatusCode)
                             return;
                     }
-                    catch (AggregateException) when (DateTime.Now < end && !site.HasExited) { }
+                    catch (AggregateException) { }
                 }
             }
+            Dispose();
+            throw new InvalidOperationException("the example site did not start");
         }
 
         public void Dispose()
