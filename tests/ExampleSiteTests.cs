@@ -80,11 +80,6 @@ namespace PRIROLOR.Util.Tests
             return XDocument.Parse(Poll.Result.Content.ReadAsStringAsync().Result);
         }
 
-        internal static string[] Section(XDocument Feed, string Name)
-        {
-            return Feed.Root.Element(Name).Elements("Data").Select(e => e.Value).ToArray();
-        }
-
         /// <summary>
         /// Posts the form with the given button and fields, and returns the label's text.
         /// </summary>
@@ -129,12 +124,12 @@ namespace PRIROLOR.Util.Tests
             XDocument feed = PageSession.Feed(page.Poll());
             Assert.Equal("3", feed.Root.Element("TableDetails").Element("NoOfRows").Value);
             Assert.Equal("3", feed.Root.Element("TableDetails").Element("NoOfCells").Value);
-            Assert.Equal(new[] { "Item", "Price", "Stock", "Apples", "1.20", "40", "Pears", "1.50", "25" }, PageSession.Section(feed, "TableData"));
+            Assert.Equal(new[] { "Item", "Price", "Stock", "Apples", "1.20", "40", "Pears", "1.50", "25" }, TableDetailsTests.Section(feed, "TableData"));
 
             Task<HttpResponseMessage> poll = page.Poll();
             Assert.False(poll.Wait(1000), "the second poll did not wait");
             page.Post("ChangeButton", "RowBox", "2", "ColumnBox", "1", "TextBox1", "1.99", "SendNowBox", "on");
-            Assert.Equal("1.99", PageSession.Section(PageSession.Feed(poll), "TableData")[7]);
+            Assert.Equal("1.99", TableDetailsTests.Section(PageSession.Feed(poll), "TableData")[7]);
         }
 
         [Theory]
@@ -145,7 +140,7 @@ namespace PRIROLOR.Util.Tests
             PageSession page = new PageSession();
             Task<HttpResponseMessage> poll = page.WaitingPoll();
             page.Post("ChangeButton", "RowBox", "1", "ColumnBox", "2", Field, Colour, "SendNowBox", "on");
-            Assert.Equal(Colour, PageSession.Section(PageSession.Feed(poll), Section)[5]);
+            Assert.Equal(Colour, TableDetailsTests.Section(PageSession.Feed(poll), Section)[5]);
         }
 
         [Fact]
@@ -166,7 +161,7 @@ namespace PRIROLOR.Util.Tests
             Assert.Equal("Cell 1,0: text 'Plums', fore colour '', back colour ''; table of 3 rows by 3 columns", label);
             Assert.False(poll.Wait(1000), "the poll was released without Send");
             page.Post("SendButton", "RowBox", "1", "ColumnBox", "0");
-            Assert.Equal("Plums", PageSession.Section(PageSession.Feed(poll), "TableData")[3]);
+            Assert.Equal("Plums", TableDetailsTests.Section(PageSession.Feed(poll), "TableData")[3]);
         }
 
         [Fact]
@@ -177,7 +172,7 @@ namespace PRIROLOR.Util.Tests
             Assert.Equal("Cell 5,0 lies outside the table", page.Post("ChangeButton", "RowBox", "5", "ColumnBox", "0", "TextBox1", "x", "SendNowBox", "on"));
             Assert.False(poll.Wait(1000), "a failed change released the poll");
             page.Post("SendButton", "RowBox", "0", "ColumnBox", "0");
-            Assert.Equal(new[] { "Item", "Price", "Stock", "Apples", "1.20", "40", "Pears", "1.50", "25" }, PageSession.Section(PageSession.Feed(poll), "TableData"));
+            Assert.Equal(new[] { "Item", "Price", "Stock", "Apples", "1.20", "40", "Pears", "1.50", "25" }, TableDetailsTests.Section(PageSession.Feed(poll), "TableData"));
         }
     }
 }

@@ -26,7 +26,7 @@ namespace PRIROLOR.Util.Tests
             return new TableDetails(table);
         }
 
-        static string[] Section(XDocument Feed, string Name)
+        internal static string[] Section(XDocument Feed, string Name)
         {
             return Feed.Root.Element(Name).Elements("Data").Select(e => e.Value).ToArray();
         }
@@ -75,9 +75,12 @@ namespace PRIROLOR.Util.Tests
 
     public class ResponseDetailsAndMultimapTests
     {
-        static GridAsynchResult Request(ResponseDetails RespDetails, string SessionId, ClientStatus Status)
+        /// <summary>
+        /// Queues a request whose completion, when Completed is given, is recorded there.
+        /// </summary>
+        internal static GridAsynchResult Request(ResponseDetails RespDetails, string SessionId, ClientStatus Status, List<IAsyncResult> Completed = null)
         {
-            GridAsynchResult asynchResult = new GridAsynchResult(SessionId, RespDetails, null, null, Status, null);
+            GridAsynchResult asynchResult = new GridAsynchResult(SessionId, RespDetails, null, ar => Completed.Add(ar), Status, null);
             RespDetails.AddClient(asynchResult);
             return asynchResult;
         }
@@ -124,22 +127,15 @@ namespace PRIROLOR.Util.Tests
 
     public class GridAsynchHandlerTests
     {
-        static GridAsynchResult Request(ResponseDetails RespDetails, string SessionId, ClientStatus Status, List<IAsyncResult> Completed)
-        {
-            GridAsynchResult asynchResult = new GridAsynchResult(SessionId, RespDetails, null, ar => Completed.Add(ar), Status, null);
-            RespDetails.AddClient(asynchResult);
-            return asynchResult;
-        }
-
         [Fact]
         public void LightPathCompletesTheWaitingRequestOfEachQueuedSession()
         {
             GridMultiClientControlComet grid = new GridMultiClientControlComet();
             ResponseDetails respDetails = new ResponseDetails(grid);
             List<IAsyncResult> completed = new List<IAsyncResult>();
-            GridAsynchResult first = Request(respDetails, "light1", ClientStatus.Updated, completed);
-            GridAsynchResult second = Request(respDetails, "light2", ClientStatus.Updated, completed);
-            GridAsynchResult notQueued = Request(respDetails, "light3", ClientStatus.Updated, completed);
+            GridAsynchResult first = ResponseDetailsAndMultimapTests.Request(respDetails, "light1", ClientStatus.Updated, completed);
+            GridAsynchResult second = ResponseDetailsAndMultimapTests.Request(respDetails, "light2", ClientStatus.Updated, completed);
+            GridAsynchResult notQueued = ResponseDetailsAndMultimapTests.Request(respDetails, "light3", ClientStatus.Updated, completed);
             grid.AddClient("light1");
             grid.AddClient("light2");
 
@@ -155,9 +151,9 @@ namespace PRIROLOR.Util.Tests
         {
             ResponseDetails respDetails = new ResponseDetails(null);
             List<IAsyncResult> completed = new List<IAsyncResult>();
-            GridAsynchResult first = Request(respDetails, "s1", ClientStatus.NotUpdated, completed);
-            GridAsynchResult second = Request(respDetails, "s2", ClientStatus.NotUpdated, completed);
-            GridAsynchResult updated = Request(respDetails, "s3", ClientStatus.Updated, completed);
+            GridAsynchResult first = ResponseDetailsAndMultimapTests.Request(respDetails, "s1", ClientStatus.NotUpdated, completed);
+            GridAsynchResult second = ResponseDetailsAndMultimapTests.Request(respDetails, "s2", ClientStatus.NotUpdated, completed);
+            GridAsynchResult updated = ResponseDetailsAndMultimapTests.Request(respDetails, "s3", ClientStatus.Updated, completed);
 
             GridAsynchHandler.WorkerThreadProc(respDetails);
 
