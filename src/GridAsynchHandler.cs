@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Web;
@@ -93,7 +94,23 @@ namespace PRIROLOR.Util
                         j++;
                     }
                 }
-                Retval = WaitHandle.WaitAny(waitHandles, GridControlConstants.WAIT_TIMEOUT, false);
+                if (waitHandles.Length <= 64)
+                {
+                    Retval = WaitHandle.WaitAny(waitHandles, GridControlConstants.WAIT_TIMEOUT, false);
+                }
+                else //WaitAny takes at most 64 handles: wait on 64 at a time, in turn, until one is set or the timeout passes
+                {
+                    Retval = WaitHandle.WaitTimeout;
+                    DateTime waitEnd = DateTime.Now.AddMilliseconds(GridControlConstants.WAIT_TIMEOUT);
+                    for (int first = 0; Retval == WaitHandle.WaitTimeout && DateTime.Now < waitEnd; first = (first + 64 < waitHandles.Length) ? first + 64 : 0)
+                    {
+                        Retval = WaitHandle.WaitAny(waitHandles.Skip(first).Take(64).ToArray(), 10, false);
+                        if (Retval != WaitHandle.WaitTimeout)
+                        {
+                            Retval += first;
+                        }
+                    }
+                }
                 
                 //Handle Timeout
                 if (Retval == WaitHandle.WaitTimeout)
@@ -104,7 +121,7 @@ namespace PRIROLOR.Util
                     }
                     Retval = listIndex;
                     listIndex++;
-                    if (listIndex >= listOfWaitHandles.Count)
+                    if (listIndex >= waitHandles.Length)
                     {
                         listIndex = 1;
                     }
@@ -114,7 +131,11 @@ namespace PRIROLOR.Util
                 {
                     continue;
                 }
-                ResponseDetails respObj = clientDetails.GetFirstItem(listOfClientIds[Retval]);
+                ResponseDetails respObj;
+                lock (lockObj)
+                {
+                    respObj = clientDetails.GetFirstItem(listOfClientIds[Retval]);
+                }
                 if (ReInitialize)
                 {
                     respObj.MarkUpdateRequired();

@@ -43,7 +43,7 @@ namespace PRIROLOR.Util
         internal static readonly string RESP_XML_TAIL = "</TableXml>";
 
         /// <summary>
-        /// Not read by any code shown here.
+        /// Milliseconds the handler waits for an update before it answers one control's waiting polls.
         /// </summary>
         internal static readonly int WAIT_TIMEOUT = 100000;
 

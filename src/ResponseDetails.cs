@@ -62,8 +62,8 @@ namespace PRIROLOR.Util
         }
 
         /// <summary>
-        /// Takes the oldest request and also drops its session's dictionary entry, even if that
-        /// entry points to a newer request from the same session. Returns null when the queue is
+        /// Takes the oldest request and also drops its session's dictionary entry when that entry
+        /// is this request, not a newer one from the same session. Returns null when the queue is
         /// empty.
         /// </summary>
         internal GridAsynchResult RemoveClient()
@@ -75,7 +75,7 @@ namespace PRIROLOR.Util
                 if (0 != queueOfClientsAndStatus.Count)
                 {
                     returnVal = queueOfClientsAndStatus.Dequeue();
-                    if (dictPriorityQueue.TryGetValue(returnVal.SessionId, out checkIfExisting))
+                    if (dictPriorityQueue.TryGetValue(returnVal.SessionId, out checkIfExisting) && checkIfExisting == returnVal)
                     {
                         dictPriorityQueue.Remove(returnVal.SessionId);
                     }

@@ -53,9 +53,9 @@ namespace PRIROLOR.Util
 
                     // This check sits inside the cell loop, so it runs once per cell with the same
                     // result each time.
-                    if (null != tableToDynamize.BackImageUrl)
+                    if (!String.IsNullOrEmpty(tableToDynamize.BackImageUrl))
                     {
-                        dynBakgroundImage = tableToDynamize.BackImageUrl;
+                        dynBakgroundImage = @"url(" + tableToDynamize.BackImageUrl + ")";
                     }
                    
                 }

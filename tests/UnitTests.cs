@@ -1,7 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Web;
+using System.Web.SessionState;
+using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Xml.Linq;
 using Xunit;
@@ -40,7 +45,7 @@ namespace PRIROLOR.Util.Tests
             Assert.Equal(new[] { "r0c0", "r0c1", "r0c2", "r1c0", "r1c1", "r1c2" }, Section(feed, "TableData"));
             Assert.Equal(new[] { "", "Red", "", "", "", "" }, Section(feed, "TblFClr"));
             Assert.Equal(new[] { "", "", "", "", "", "Blue" }, Section(feed, "TblBClr"));
-            Assert.Equal("bg.png", feed.Root.Element("TblBImg").Value);
+            Assert.Equal("url(bg.png)", feed.Root.Element("TblBImg").Value);
         }
 
         [Fact]
@@ -161,6 +166,25 @@ namespace PRIROLOR.Util.Tests
             Assert.False(updated.IsCompleted);
             Assert.Same(updated, respDetails.RemoveClient());
             Assert.Null(respDetails.RemoveClient());
+        }
+
+        [Fact]
+        public void UpdateOfTheSixtyFourthRegisteredControlIsStillHandled()
+        {
+            Page page = new Page();
+            HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/", ""), new HttpResponse(TextWriter.Null));
+            SessionStateUtility.AddHttpSessionStateToContext(HttpContext.Current, new HttpSessionStateContainer("many", new SessionStateItemCollection(),
+                                                                 null, 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
+            GridMultiClientControlComet grid = null;
+            for (int i = 0; i < 64; i++)
+            {
+                grid = new GridMultiClientControlComet { ID = "Many" + i, ClientIDMode = ClientIDMode.Static };
+                grid.LoadControl(page);
+            }
+
+            grid.DynUpdateClient("many");
+            Thread.Sleep(1000);
+            Assert.Null(grid.GetNextAndRemoveClient());
         }
     }
 }
