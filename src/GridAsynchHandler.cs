@@ -212,18 +212,18 @@ namespace PRIROLOR.Util
         #region IHttp AsyncHandler Inteface methods
         public IAsyncResult BeginProcessRequest(HttpContext Context, AsyncCallback Callback, object ExtraData)
         { 
-            string sessionId = Context.ApplicationInstance.Request.QueryString[0];
-            string clientId  = Context.ApplicationInstance.Request.QueryString[1];
-            ResponseDetails respDetails = clientDetails.GetFirstItem(sessionId);
-            GridAsynchResult asynchResult = new GridAsynchResult (clientId, respDetails, Context, Callback, ClientStatus.Updated, ExtraData);
+            string controlId = Context.ApplicationInstance.Request.QueryString[0];
+            string sessionId = Context.ApplicationInstance.Request.QueryString[1];
+            ResponseDetails respDetails = clientDetails.GetFirstItem(controlId);
+            GridAsynchResult asynchResult = new GridAsynchResult (sessionId, respDetails, Context, Callback, ClientStatus.Updated, ExtraData);
             respDetails.AddClient (asynchResult);
             string tmpval;
             lock (lockObj)
             {
-                if (!firstTimeCaller.TryGetValue(clientId, out tmpval))
+                if (!firstTimeCaller.TryGetValue(sessionId, out tmpval))
                 {
-                    firstTimeCaller.Add(clientId, clientId);
-                    respDetails.GridCtrlAjaxInstance.AddClient(clientId);
+                    firstTimeCaller.Add(sessionId, sessionId);
+                    respDetails.GridCtrlAjaxInstance.AddClient(sessionId);
                     ThreadPool.QueueUserWorkItem(new WaitCallback(GridAsynchHandler.WorkerThreadProcLight), respDetails);
                 }
             }
