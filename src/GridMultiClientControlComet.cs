@@ -25,8 +25,6 @@ namespace PRIROLOR.Util
             lockObj = new object();
             tablesForClient = new MultimapBK<string, TableDetails>();
             sessionsToUpdate = new Dictionary<string, string>();
-
-            lockObj = new object();
         }
       
 

@@ -46,9 +46,7 @@ namespace PRIROLOR.Util
                 for (int colItem = 0; colItem < colCount; colItem++)
                 {
                     dynTableContent.Add(tableToDynamize.Rows[rowItem].Cells[colItem].Text);
-                    Color bColor = tableToDynamize.Rows[rowItem].Cells[colItem].BackColor;
                     dynCellBackColor.Add(tableToDynamize.Rows[rowItem].Cells[colItem].BackColor);
-                    Color fColor = tableToDynamize.Rows[rowItem].Cells[colItem].ForeColor;
                     dynCellForeColor.Add(tableToDynamize.Rows[rowItem].Cells[colItem].ForeColor);
 
                     // This check sits inside the cell loop, so it runs once per cell with the same
