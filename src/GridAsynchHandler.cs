@@ -158,7 +158,7 @@ namespace PRIROLOR.Util
                     ThreadPool.QueueUserWorkItem(new WaitCallback(GridAsynchHandler.WorkerThreadProc), respDetails);
                 }
             }
-            else //ligh work stage
+            else //light work stage
             {                
                 ThreadPool.QueueUserWorkItem(new WaitCallback(GridAsynchHandler.WorkerThreadProcLight), respDetails);
             }
@@ -209,7 +209,7 @@ namespace PRIROLOR.Util
                 }
             }
         }
-        #region IHttp AsyncHandler Inteface methods
+        #region IHttpAsyncHandler Interface methods
         public IAsyncResult BeginProcessRequest(HttpContext Context, AsyncCallback Callback, object ExtraData)
         { 
             string controlId = Context.ApplicationInstance.Request.QueryString[0];

@@ -165,10 +165,10 @@ namespace PRIROLOR.Util
         /// </summary>
         public void AddClient(string ClientToAdd)
         {
-            string removingVariable;
+            string queuedSession;
             lock (lockObj)
             {
-                if (false == sessionsToUpdate.TryGetValue(ClientToAdd, out removingVariable))
+                if (false == sessionsToUpdate.TryGetValue(ClientToAdd, out queuedSession))
                 {
                     sessionsToUpdate.Add(ClientToAdd, ClientToAdd);
                 }

@@ -28,7 +28,7 @@ namespace PRIROLOR.Util
 
             xmlComposer = new StringBuilder();
 
-            dynBakgroundImage = "";
+            dynBackgroundImage = "";
 
             // With no rows the constructor returns early, colCount stays 0 and no feed is built,
             // so XmlFeed stays empty.
@@ -53,7 +53,7 @@ namespace PRIROLOR.Util
                     // result each time.
                     if (!String.IsNullOrEmpty(tableToDynamize.BackImageUrl))
                     {
-                        dynBakgroundImage = @"url(" + tableToDynamize.BackImageUrl + ")";
+                        dynBackgroundImage = @"url(" + tableToDynamize.BackImageUrl + ")";
                     }
                    
                 }
@@ -105,7 +105,7 @@ namespace PRIROLOR.Util
                 xmlComposer.Append(GridControlConstants.RESP_XML_TBL_BCLR_END);
 
                 //Start appending the Image tag
-                xmlComposer.AppendFormat(GridControlConstants.RESP_XML_TBL_BK_IMG, dynBakgroundImage);
+                xmlComposer.AppendFormat(GridControlConstants.RESP_XML_TBL_BK_IMG, dynBackgroundImage);
 
                 //Append tail for XML
                 xmlComposer.Append(GridControlConstants.RESP_XML_TAIL);
@@ -171,7 +171,7 @@ namespace PRIROLOR.Util
             bool returnVal = false;
             lock (lockObj)
             {
-                dynBakgroundImage = @"url(" + Value + ")";
+                dynBackgroundImage = @"url(" + Value + ")";
                 returnVal = true;
             }
             return returnVal;
@@ -246,7 +246,7 @@ namespace PRIROLOR.Util
         List<Color> dynCellBackColor;
         StringBuilder xmlComposer;
 
-        string dynBakgroundImage;
+        string dynBackgroundImage;
 
         int rowCount;
         int colCount;
